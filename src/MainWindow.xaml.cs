@@ -103,12 +103,13 @@ namespace ValtaBex
             lbl_slider_value.Content = 120;
             m_coreService = new CoreService();
             m_coreService.PollingRate(m_pollingRate);
-            // The polling thread starts before the handlers below are attached, so the first
-            // samples can arrive with no subscriber yet.
-            m_coreThread = new Thread(m_coreService.Run);
-            m_coreThread.Start();
             m_coreService.DataSyncEvent += DataRefreshed;            //EventHandler
             m_coreService.RaceroomStateEvent += StateRefresh;
+            // The polling thread starts once both handlers are attached. It is a background
+            // thread, so closing the window ends the process even while it waits for the game.
+            m_coreThread = new Thread(m_coreService.Run);
+            m_coreThread.IsBackground = true;
+            m_coreThread.Start();
             load_driver_infos();
             m_driverService = new DriverService();
             m_driverService.drivers = m_drivers;
@@ -149,22 +150,25 @@ namespace ValtaBex
         }
         /// <summary>
         /// When avatars are done, the overlay is hidden and the recordings list is built, which
-        /// loads the first recording. When liveries are done, the current driver is redrawn and its
-        /// livery shown.
+        /// loads the first recording. When liveries are done, the driver list gets its avatars and,
+        /// for a recording with drivers, the current driver is redrawn and its livery shown.
         /// </summary>
         private void FinishP(object sender, dl_type type)
         {
             if (type == dl_type.driver_avatars)
             {
-                load_driver_avatars();
                 grd_progress.Visibility = Visibility.Hidden;
                 load_Files();
                 log.Error("Finish update drivers");
             } else if (type == dl_type.driver_livery)
             {
                 grd_progress.Visibility = Visibility.Hidden;
-                get_current_driver();
-                switch_driver_Info();
+                load_driver_avatars();
+                if (m_driverlist.Count > 0)
+                {
+                    get_current_driver();
+                    switch_driver_Info();
+                }
             }
         }
 
@@ -553,6 +557,7 @@ namespace ValtaBex
         private void File_Clicked(object sender)
         {
             m_active_file = (File_control)sender;
+            m_active_file.set_active(true);
             foreach (File_control file in stk_files.Children)
             {
                 if (file.ID != m_active_file.ID)
@@ -573,6 +578,7 @@ namespace ValtaBex
         {
             long lightsOffTime = 0;
             bool hasLightsOff = false;
+            m_startDelays.Clear();
             try
             {
                 string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -783,8 +789,6 @@ namespace ValtaBex
                 lblStep.Content = "LADE LIVERYS...";
                 m_driverThread = new Thread(m_driverService.loadDriverLiverys);
                 m_driverService.Driver_Liverys = m_driverlist;
-                m_driverService.UpdateFinishedEvent += FinishCreate;
-                m_driverService.UpdateUIEvent += UpdateUI;
                 m_driverThread.Start();
             }
             catch (Exception ex)
@@ -834,6 +838,7 @@ namespace ValtaBex
         private void Driver_Clicked(object sender)
         {
             m_active_driver = (Driver_control)sender;
+            m_active_driver.set_active(true);
             foreach (Driver_control driver in stk_driver.Children)
             {
                 if (driver.DriverName != m_active_driver.DriverName)
@@ -1549,7 +1554,7 @@ namespace ValtaBex
                         // AppendText calls during recording can open the file.
                         File.Create(m_fileName).Dispose();
                     }
-                    m_fileName_starts = Path.Combine(appDataPath, "Replay_Analyser\\Files\\" + m_trackname + "_" + DateTime.Now.ToString("ddMMyyHHmmss") + "_starts.jsn");
+                    m_fileName_starts = m_fileName.Replace(".jsn", "_starts.jsn");
                     if (!File.Exists(m_fileName_starts))
                     {
                         File.Create(m_fileName_starts).Dispose();

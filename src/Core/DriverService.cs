@@ -87,15 +87,9 @@ namespace ValtaBex.Core
             }
 
             string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            // The avatar folder is created only if the Replay_Analyser folder already exists.
-            // Otherwise the download below fails, and that failure is swallowed.
-            if (Directory.Exists(Path.Combine(appDataPath, "Replay_Analyser")))
-            {
-                if (!Directory.Exists(Path.Combine(appDataPath, "Replay_Analyser\\DriverAvatars")))
-                {
-                    Directory.CreateDirectory(Path.Combine(appDataPath, "Replay_Analyser\\DriverAvatars"));
-                }
-            }
+            // CreateDirectory also makes a missing Replay_Analyser folder, so the first download
+            // has somewhere to go.
+            Directory.CreateDirectory(Path.Combine(appDataPath, "Replay_Analyser\\DriverAvatars"));
             string avatarFolder = Path.Combine(appDataPath, "Replay_Analyser\\DriverAvatars");
             string avatarFile = Path.Combine(appDataPath, "Replay_Analyser\\DriverAvatars\\" + driver_name + ".jpg");
             // Downloads only when the file is missing, so an avatar already on disk is kept. The
@@ -150,15 +144,8 @@ namespace ValtaBex.Core
             }
 
             string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            if (Directory.Exists(Path.Combine(appDataPath, "Replay_Analyser")))
-            {
-                // The livery folder is created only under an existing Replay_Analyser folder, as
-                // with avatars.
-                if (!Directory.Exists(Path.Combine(appDataPath, "Replay_Analyser\\DriverLiverys")))
-                {
-                    Directory.CreateDirectory(Path.Combine(appDataPath, "Replay_Analyser\\DriverLiverys"));
-                }
-            }
+            // The livery folder is created with its parents, as with avatars.
+            Directory.CreateDirectory(Path.Combine(appDataPath, "Replay_Analyser\\DriverLiverys"));
             string liveryFolder = Path.Combine(appDataPath, "Replay_Analyser\\DriverLiverys");
             // The name "driver-livery.png" must match the path switch_driver_Info builds, or a
             // downloaded livery is never shown.
