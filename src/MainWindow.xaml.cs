@@ -258,7 +258,8 @@ namespace ValtaBex
                img_driver_livery.Visibility = Visibility.Hidden;
             }
             lbl_driver_name.Content = m_active_driver.DriverName.ToUpper();
-            // Team suchen
+            // Team suchen; a driver not in the list shows no team
+            lbl_team_name.Content = "";
             foreach(var driver in m_drivers)
             {
                 if (driver.Name == m_active_driver.DriverName)
@@ -266,7 +267,9 @@ namespace ValtaBex
                     lbl_team_name.Content = driver.Team.ToUpper();
                 }
             }
-            // Jumpstart
+            // Jumpstart; hidden unless this driver's own start entry is negative
+            lbl_jumpstart.Visibility = Visibility.Hidden;
+            img_jumpstart.Visibility = Visibility.Hidden;
             if (m_startDelays.Count > 0)
             {
                 foreach (var entry in m_startDelays)
@@ -405,6 +408,9 @@ namespace ValtaBex
                         {
                             long timestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                             string datablock = "DataBlock: " + timestamp.ToString() + "\r\n{\r\n";
+                            // Positions and distance are written with a decimal comma, as load_file reads
+                            // them, whatever the machine's culture.
+                            NumberFormatInfo posFormatter = new NumberFormatInfo { NumberDecimalSeparator = "," };
                             // NumCars bounds the loop, and the same index is read from m_oldData
                             // for the start checks.
                             for (int i = 0; i < data.NumCars; i++)
@@ -437,10 +443,10 @@ namespace ValtaBex
                                 datablock += "  Speed: " + (data.DriverData[i].CarSpeed * 3.6f).ToString("0.0",CultureInfo.InvariantCulture) + "\r\n";
                                 datablock += "  Place: " + data.DriverData[i].Place.ToString() + "\r\n";
                                 // Position
-                                datablock += "  Position X: " + data.DriverData[i].Position.X.ToString() + "\r\n";
-                                datablock += "  Position Y: " + data.DriverData[i].Position.Y.ToString() + "\r\n";
-                                datablock += "  Position Z: " + data.DriverData[i].Position.Z.ToString() + "\r\n";
-                                datablock += "  LapDistance: " + data.DriverData[i].LapDistance.ToString() + "\r\n";
+                                datablock += "  Position X: " + data.DriverData[i].Position.X.ToString(posFormatter) + "\r\n";
+                                datablock += "  Position Y: " + data.DriverData[i].Position.Y.ToString(posFormatter) + "\r\n";
+                                datablock += "  Position Z: " + data.DriverData[i].Position.Z.ToString(posFormatter) + "\r\n";
+                                datablock += "  LapDistance: " + data.DriverData[i].LapDistance.ToString(posFormatter) + "\r\n";
                                 // Livery ID
                                 datablock += "  Livery: " + data.DriverData[i].DriverInfo.LiveryId.ToString() + "\r\n";
                                 datablock += " }\r\n";

@@ -130,11 +130,11 @@ namespace ValtaBex.Core
             }
 
             string image_url;
-            if (urlContents != null)
+            if (urlContents != null && urlContents.Replace("\r\n        ", " ").Trim().Split(' ').Length > 31)
             {
                 // The indentation removed here is shorter than in the avatar method, and the URL
-                // is taken as token 31. Fewer tokens throws IndexOutOfRange, which is not caught
-                // in this method.
+                // is taken as token 31. A page with fewer tokens gets the default address below,
+                // as a page that can't be fetched does.
                 image_url = urlContents.Replace("\r\n        ", " ").Trim().Split(' ')[31].ToString();
             }
             else
