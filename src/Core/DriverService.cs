@@ -1,6 +1,7 @@
 using HtmlAgilityPack;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Windows.Resources;
 
@@ -59,7 +60,7 @@ namespace ValtaBex.Core
         /// </summary>
         private void load_Driver_Avatar(string driver_name)
         {
-            Uri image_uri = new Uri("https://www.simleague.example/profile/" + driver_name);
+            Uri image_uri = new Uri(ConfigurationManager.AppSettings["ProfileSite"] + "profile/" + driver_name);
             string urlContents = null;
             try
             {
@@ -83,7 +84,7 @@ namespace ValtaBex.Core
             else
             {
                 //api problem
-                image_url = "https://www.simleague.example/assets/images/default-avatar.png";
+                image_url = ConfigurationManager.AppSettings["ProfileSite"] + "assets/images/default-avatar.png";
             }
 
             string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -116,7 +117,7 @@ namespace ValtaBex.Core
         /// </summary>
         private void load_Driver_Livery(string driver_name, string livery_id)
         {
-            Uri image_uri = new Uri("https://www.simleague.example/profile/" + driver_name);
+            Uri image_uri = new Uri(ConfigurationManager.AppSettings["ProfileSite"] + "profile/" + driver_name);
             string urlContents = null;
             try
             {
@@ -140,7 +141,7 @@ namespace ValtaBex.Core
             else
             {
                 //api problem
-                image_url = "https://www.simleague.example/assets/images/default-avatar.png";
+                image_url = ConfigurationManager.AppSettings["ProfileSite"] + "assets/images/default-avatar.png";
             }
 
             string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
