@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -35,6 +38,14 @@ namespace ValtaBex.Tests
             byte[] bytes = new byte[64];
             Encoding.UTF8.GetBytes(text, 0, text.Length, bytes, 0);
             return bytes;
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            for (int wait = 0; wait < 100 && !condition(); wait++)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         [Fact]
@@ -91,6 +102,49 @@ namespace ValtaBex.Tests
             }
             lock (states) Assert.Equal(new List<bool> { true }, states);
             Assert.True(service.get_raceroom_state());
+        }
+
+        /// <summary>
+        /// The simulator closes its map and opens it again, then closes it for good. CoreService
+        /// must hold none of the map's handles once a sample is read, must retry without calling
+        /// itself deeper, and must end when Terminated is set while the simulator is off.
+        /// </summary>
+        [Fact]
+        public void Run_lets_go_of_the_map_and_retries_in_the_same_frame_until_terminated()
+        {
+            CoreService service = new CoreService();
+            service.PollingRate(10);
+            List<int> depths = new List<int>();
+            List<bool> states = new List<bool>();
+            ManualResetEvent release = new ManualResetEvent(false);
+            service.DataSyncEvent += (sender, data) =>
+            {
+                lock (depths) depths.Add(new StackTrace().FrameCount);
+                release.WaitOne();
+            };
+            service.RaceroomStateEvent += (sender, state) => { lock (states) states.Add(state); };
+            Shared sample = new Shared { NumCars = 1, DriverData = new DriverData[128] };
+            Thread thread = new Thread(service.Run) { IsBackground = true };
+
+            using (CreateSimulatorMap(sample))
+            {
+                thread.Start();
+                WaitUntil(() => { lock (depths) return depths.Count == 1; });
+            }
+            // The service waits in its first sample's handler: no one else may hold the map now.
+            Assert.Throws<FileNotFoundException>(() => MemoryMappedFile.OpenExisting(@"Local\$rFactor2SMMP_Scoring$").Dispose());
+            release.Set();
+            WaitUntil(() => { lock (states) return states.Count == 2; });
+            using (CreateSimulatorMap(sample))
+            {
+                WaitUntil(() => { lock (depths) return depths.Count > 1; });
+            }
+            WaitUntil(() => { lock (states) return states.Count == 4; });
+            service.Terminated = true;
+
+            Assert.True(thread.Join(5000));
+            lock (states) Assert.Equal(new List<bool> { true, false, true, false }, states);
+            lock (depths) Assert.Equal(depths[0], depths[depths.Count - 1]);
         }
     }
 }
