@@ -255,6 +255,8 @@ namespace ValtaBex
             }
             else
             {
+               // The picture is cleared too, so resizing the window can't show the previous livery.
+               img_driver_livery.Source = null;
                img_driver_livery.Visibility = Visibility.Hidden;
             }
             lbl_driver_name.Content = m_active_driver.DriverName.ToUpper();
@@ -461,11 +463,14 @@ namespace ValtaBex
 
                     m_oldData = data;
                 }
-                main_mutex.ReleaseMutex();
             }
-            catch (Exception )
+            catch (Exception ex)
             {
-
+                log.Error("Fehler beim Aufzeichnen der Daten: " + ex.Message);
+            }
+            finally
+            {
+                main_mutex.ReleaseMutex();
             }
         }
 
@@ -973,11 +978,15 @@ namespace ValtaBex
             List<KeyValuePair<float,float>> distance_values = new List<KeyValuePair<float,float>>();   // Time, Dist
             if (m_datatye == current_data_type.speed)
             {
+                // The first sample sets both bounds, so the zero speeds of a standing start count
+                // as the minimum.
+                bool first_value = true;
                 foreach (raceroom_speed v in dummy_driver.speed) 
                 {
                     double convValue = (double)v.Speed;
-                    if (max_data_value == 0 && min_data_value == 0)
+                    if (first_value)
                     {
+                        first_value = false;
                         max_data_value = (float)convValue;
                         min_data_value = (float)convValue;
                     } else if (max_data_value < (float)convValue)
@@ -1480,10 +1489,11 @@ namespace ValtaBex
                 {
                     // Cars under 100 m of lap distance get the largest distance added, so cars
                     // just past the line rank ahead of cars before it. Example: keys 3950 and 40
-                    // give 40 → 3990.
+                    // give 40 → 3990. The largest is read from the full list, so it is there even
+                    // when every car is under 100 m, and cars under 100 m keep their order.
                     if (keyvalue.Key < 100)
                     {
-                        sortedByDistNew.Add(keyvalue.Key + sortedByDistNew.ElementAt(0).Key, keyvalue.Value);
+                        sortedByDistNew.Add(keyvalue.Key + sortedByDist.ElementAt(0).Key, keyvalue.Value);
                     }
                     else
                     {
