@@ -77,11 +77,7 @@ namespace ValtaBex.Tests
             using (CreateSimulatorMap(sample))
             {
                 // Run retries 3 s after a missing map, so the first sample comes within that pause.
-                for (int wait = 0; wait < 100; wait++)
-                {
-                    lock (samples) if (samples.Count >= 5) break;
-                    Thread.Sleep(100);
-                }
+                WaitUntil(() => { lock (samples) return samples.Count >= 5; });
                 service.Terminated = true;
                 thread.Join(2000);
             }
