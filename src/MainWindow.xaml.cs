@@ -938,20 +938,18 @@ namespace ValtaBex
         /// </summary>
         private void get_current_driver()
         {
-            raceroom_driver dummy_driver = new raceroom_driver();
             bool found = false;
             foreach (var driver in m_driverlist)
             {
                 if (driver.Name == m_active_driver.DriverName)
                 {
-                    dummy_driver = driver;
                     m_current_driver = driver;
                     found = true;
                 }
             }
             if (found)
             {
-                draw_graph(dummy_driver);
+                draw_graph(m_current_driver);
             }
         }
 
@@ -983,7 +981,7 @@ namespace ValtaBex
                 bool first_value = true;
                 foreach (raceroom_speed v in dummy_driver.speed) 
                 {
-                    double convValue = (double)v.Speed;
+                    double convValue = v.Speed;
                     if (first_value)
                     {
                         first_value = false;
@@ -1009,7 +1007,7 @@ namespace ValtaBex
                     if (time_counter % 100 == 0 || time_counter == 1)
                     {
                         Label time_label = new Label();
-                        time_label.Content = ((float)v.Time / 1000f).ToString("0.0");
+                        time_label.Content = (v.Time / 1000f).ToString("0.0");
                         time_label.FontFamily = new FontFamily("Norwester");
                         time_label.FontSize = 15;
                         time_label.Foreground = new SolidColorBrush(color_details);
@@ -1017,18 +1015,18 @@ namespace ValtaBex
                         Canvas.SetLeft(time_label, test_x - 4);
                         cnv_drawing_area.Children.Add(time_label);
                     }
-                    list_x_nm.Add((float)test_x);
+                    list_x_nm.Add(test_x);
                     if (dist_data_value != 0)
                     {
                         // y = 395 - 320 × (value - min) / range. Example: min 0, max 200, value
                         // 100 gives y = 235. Larger values sit higher because canvas y grows
                         // downward.
-                        list_y_nm.Add(400 - 0.4f * (convValue / dist_data_value * 800f) - (float)test_y);
+                        list_y_nm.Add(400 - 0.4f * (convValue / dist_data_value * 800f) - test_y);
                     }
                     else
                     {
                         // With a zero range, every point sits at y = 235.
-                        list_y_nm.Add(240f - (float)test_y);
+                        list_y_nm.Add(240f - test_y);
                     }
                     test_x++;
                 }
@@ -1059,7 +1057,7 @@ namespace ValtaBex
                     if (time_counter % 100 == 0 || time_counter == 1)
                     {
                         Label time_label = new Label();
-                        time_label.Content = ((float)v.Time / 1000f).ToString("0.0");
+                        time_label.Content = (v.Time / 1000f).ToString("0.0");
                         time_label.FontFamily = new FontFamily("Norwester");
                         time_label.FontSize = 15;
                         time_label.Foreground = new SolidColorBrush(color_details);
@@ -1067,14 +1065,14 @@ namespace ValtaBex
                         Canvas.SetLeft(time_label, test_x - 4);
                         cnv_drawing_area.Children.Add(time_label);
                     }
-                    list_x_nm.Add((float)test_x);
+                    list_x_nm.Add(test_x);
                     if (dist_data_value != 0)
                     {
-                        list_y_nm.Add(400 - 0.4f * (convValue / dist_data_value * 800f) - (float)test_y);
+                        list_y_nm.Add(400 - 0.4f * (convValue / dist_data_value * 800f) - test_y);
                     }
                     else
                     {
-                        list_y_nm.Add(240f - (float)test_y);
+                        list_y_nm.Add(240f - test_y);
                     }
                     test_x++;
                 }
@@ -1103,7 +1101,7 @@ namespace ValtaBex
                         float dzDelta = (float)driverInFront.positions[pos_counter].PosX - (float)dummy_driver.positions[pos_counter].PosX;
                         float dxDelta = (float)driverInFront.positions[pos_counter].PosZ - (float)dummy_driver.positions[pos_counter].PosZ;
                         float dyDelta = (float)driverInFront.positions[pos_counter].PosY - (float)dummy_driver.positions[pos_counter].PosY;
-                        double vectorDistance = Math.Sqrt(Math.Pow(Convert.ToDouble(dzDelta), 2) + Math.Pow(Convert.ToDouble(dxDelta), 2) + Math.Pow(Convert.ToDouble(dyDelta), 2));
+                        double vectorDistance = Math.Sqrt(Math.Pow(dzDelta, 2) + Math.Pow(dxDelta, 2) + Math.Pow(dyDelta, 2));
                         // Vector mode uses the straight-line 3D distance between the cars, and the
                         // first sample is skipped.
                         if (m_vector_for_distance)
@@ -1138,16 +1136,16 @@ namespace ValtaBex
                     {
                         if (max_data_value == 0 && min_data_value == 0)
                         {
-                            max_data_value = (float)v.Value;
-                            min_data_value = (float)v.Value;
+                            max_data_value = v.Value;
+                            min_data_value = v.Value;
                         }
-                        else if (max_data_value < (float)v.Value)
+                        else if (max_data_value < v.Value)
                         {
-                            max_data_value = (float)v.Value;
+                            max_data_value = v.Value;
                         }
-                        else if (min_data_value > (float)v.Value)
+                        else if (min_data_value > v.Value)
                         {
-                            min_data_value = (float)v.Value;
+                            min_data_value = v.Value;
                         }
                     }
                     dist_data_value = max_data_value - min_data_value;
@@ -1155,12 +1153,12 @@ namespace ValtaBex
                     foreach (var v in distance_values)
                     {
                         time_counter++;
-                        float convValue = (float)v.Value - min_data_value;
+                        float convValue = v.Value - min_data_value;
                         if (time_counter % 100 == 0 || time_counter == 1)
                         {
                             Label time_label = new Label();
                             // Key holds the sample time in ms, shown here in seconds.
-                            time_label.Content = ((float)v.Key / 1000).ToString("0.0");
+                            time_label.Content = (v.Key / 1000).ToString("0.0");
                             time_label.FontFamily = new FontFamily("Norwester");
                             time_label.FontSize = 15;
                             time_label.Foreground = new SolidColorBrush(color_details);
@@ -1168,14 +1166,14 @@ namespace ValtaBex
                             Canvas.SetLeft(time_label, test_x - 4);
                             cnv_drawing_area.Children.Add(time_label);
                         }
-                        list_x_nm.Add((float)test_x);
+                        list_x_nm.Add(test_x);
                         if (dist_data_value != 0)
                         {
-                            list_y_nm.Add(400 - 0.4f * (convValue / dist_data_value * 800f) - (float)test_y);
+                            list_y_nm.Add(400 - 0.4f * (convValue / dist_data_value * 800f) - test_y);
                         }
                         else
                         {
-                            list_y_nm.Add(240f - (float)test_y);
+                            list_y_nm.Add(240f - test_y);
                         }
                         test_x++;
                     }
@@ -1325,7 +1323,7 @@ namespace ValtaBex
                         cnv_drawing_area.Children.Add(circ);
 
                         Label lbl_time_label = new Label();
-                        lbl_time_label.Content = ((float)v.Value).ToString("0.00");
+                        lbl_time_label.Content = v.Value.ToString("0.00");
                         lbl_time_label.FontFamily = new FontFamily("Rajdhani");
                         lbl_time_label.FontSize = 14;
                         lbl_time_label.Foreground = new SolidColorBrush(color_red);
@@ -1354,7 +1352,7 @@ namespace ValtaBex
                         cnv_drawing_area.Children.Add(circ);
 
                         Label lbl_time_label = new Label();
-                        lbl_time_label.Content = ((float)v.Value).ToString("0.00");
+                        lbl_time_label.Content = v.Value.ToString("0.00");
                         lbl_time_label.FontFamily = new FontFamily("Rajdhani");
                         lbl_time_label.FontSize = 16;
                         if (v.Value > m_config_max_value_dist)
@@ -1386,8 +1384,8 @@ namespace ValtaBex
                 PathSegmentCollection segments = new PathSegmentCollection();
                 for (int i = 0; i < list_y_nm.Count - 1; i++)
                 {
-                    LineSegment seg0 = new LineSegment() { Point = new Point(list_x_nm[i], (double)list_y_nm[i]) };
-                    LineSegment seg1 = new LineSegment() { Point = new Point(list_x_nm[i + 1], (double)list_y_nm[i + 1]) };
+                    LineSegment seg0 = new LineSegment() { Point = new Point(list_x_nm[i], list_y_nm[i]) };
+                    LineSegment seg1 = new LineSegment() { Point = new Point(list_x_nm[i + 1], list_y_nm[i + 1]) };
                     segments.Add(seg0);
                     segments.Add(seg1);
                 }
@@ -1446,8 +1444,8 @@ namespace ValtaBex
                 circ.Height = m_config_line_thickness;
 
                 circ.Fill = new SolidColorBrush(white);
-                Canvas.SetTop(circ, (double)(v.PosZ / 3 + offset_track_y / 3) - 330);
-                Canvas.SetLeft(circ, (double)(v.PosX / 3 + offset_track_x / 3) + 25);
+                Canvas.SetTop(circ, v.PosZ / 3 + offset_track_y / 3 - 330);
+                Canvas.SetLeft(circ, v.PosX / 3 + offset_track_x / 3 + 25);
                 cnv_track.Children.Add(circ);
             }
         }
@@ -1902,7 +1900,7 @@ namespace ValtaBex
             m_positon_marker_rect.Height = 400;
             m_positon_marker_rect.Fill = new SolidColorBrush(white);
             Canvas.SetTop(m_positon_marker_rect, 0);
-            Canvas.SetLeft(m_positon_marker_rect, (double)curMousPos.X);
+            Canvas.SetLeft(m_positon_marker_rect, curMousPos.X);
             // A single marker rectangle and a single value label are reused, and each is added
             // only the first time.
             if (!cnv_drawing_area.Children.Contains(m_positon_marker_rect))
@@ -1929,7 +1927,7 @@ namespace ValtaBex
                         l_value.Foreground = new SolidColorBrush(white2);
                     }
                     Canvas.SetTop(l_value, -20);
-                    Canvas.SetLeft(l_value, (double)curMousPos.X + 10);
+                    Canvas.SetLeft(l_value, curMousPos.X + 10);
                     if (!cnv_drawing_area.Children.Contains(l_value))
                     {
                         this.cnv_drawing_area.Children.Add(l_value);
@@ -1946,7 +1944,7 @@ namespace ValtaBex
                         float dzDelta = (float)driverInFront.positions[pos].PosX - (float)m_current_driver.positions[pos].PosX;
                         float dxDelta = (float)driverInFront.positions[pos].PosZ - (float)m_current_driver.positions[pos].PosZ;
                         float dyDelta = (float)driverInFront.positions[pos].PosY - (float)m_current_driver.positions[pos].PosY;
-                        double vectorDistance = Math.Sqrt(Math.Pow(Convert.ToDouble(dzDelta), 2) + Math.Pow(Convert.ToDouble(dxDelta), 2) + Math.Pow(Convert.ToDouble(dyDelta), 2));
+                        double vectorDistance = Math.Sqrt(Math.Pow(dzDelta, 2) + Math.Pow(dxDelta, 2) + Math.Pow(dyDelta, 2));
                         l_value.Content = vectorDistance.ToString("0.00");
                         l_value.FontFamily = new FontFamily("Rajdhani");
                         l_value.FontSize = 16;
@@ -1959,7 +1957,7 @@ namespace ValtaBex
                             l_value.Foreground = new SolidColorBrush(white2);
                         }
                         Canvas.SetTop(l_value, -20);
-                        Canvas.SetLeft(l_value, (double)curMousPos.X + 10);
+                        Canvas.SetLeft(l_value, curMousPos.X + 10);
                         if (!cnv_drawing_area.Children.Contains(l_value))
                         {
                             this.cnv_drawing_area.Children.Add(l_value);
@@ -1973,7 +1971,7 @@ namespace ValtaBex
                 l_value.FontSize = 16;
                 l_value.Foreground = new SolidColorBrush(white2);
                 Canvas.SetTop(l_value, -20);
-                Canvas.SetLeft(l_value, (double)curMousPos.X + 10);
+                Canvas.SetLeft(l_value, curMousPos.X + 10);
                 if (!cnv_drawing_area.Children.Contains(l_value))
                 {
                     this.cnv_drawing_area.Children.Add(l_value);
@@ -2045,13 +2043,13 @@ namespace ValtaBex
                     {
                         // Subtracting half the size (6 for 12 px, 2 for 4 px) centres the dot on
                         // the position.
-                        Canvas.SetTop(circ, (double)(raceroomdriver.positions[pos].PosZ / 3 + offset_track_y / 3) - 330 - 6);
-                        Canvas.SetLeft(circ, (double)(raceroomdriver.positions[pos].PosX / 3 + offset_track_x / 3) + 25 - 6);
+                        Canvas.SetTop(circ, raceroomdriver.positions[pos].PosZ / 3 + offset_track_y / 3 - 330 - 6);
+                        Canvas.SetLeft(circ, raceroomdriver.positions[pos].PosX / 3 + offset_track_x / 3 + 25 - 6);
                     }
                     else
                     {
-                        Canvas.SetTop(circ, (double)(raceroomdriver.positions[pos].PosZ / 3 + offset_track_y / 3) - 330 - 2);
-                        Canvas.SetLeft(circ, (double)(raceroomdriver.positions[pos].PosX / 3 + offset_track_x / 3) + 25 - 2);
+                        Canvas.SetTop(circ, raceroomdriver.positions[pos].PosZ / 3 + offset_track_y / 3 - 330 - 2);
+                        Canvas.SetLeft(circ, raceroomdriver.positions[pos].PosX / 3 + offset_track_x / 3 + 25 - 2);
                     }
                 }
             }

@@ -114,7 +114,7 @@ namespace ValtaBex.Core
                     }
                     Thread.Sleep(3000);
                 }
-                catch (SocketException ex)
+                catch (SocketException)
                 {
                     // A socket failure is handled like a missing game: report once, wait 3 s, retry.
                     if (game_on)

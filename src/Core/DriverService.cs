@@ -79,7 +79,7 @@ namespace ValtaBex.Core
                 // A line break plus its fixed indentation is collapsed to one space before
                 // splitting. The token index therefore depends on the exact layout of the page
                 // text.
-                image_url = urlContents.Replace("\r\n                ", " ").Trim().Split(' ')[0].ToString();
+                image_url = urlContents.Replace("\r\n                ", " ").Trim().Split(' ')[0];
             }
             else
             {
@@ -136,7 +136,7 @@ namespace ValtaBex.Core
                 // The indentation removed here is shorter than in the avatar method, and the URL
                 // is taken as token 31. A page with fewer tokens gets the default address below,
                 // as a page that can't be fetched does.
-                image_url = urlContents.Replace("\r\n        ", " ").Trim().Split(' ')[31].ToString();
+                image_url = urlContents.Replace("\r\n        ", " ").Trim().Split(' ')[31];
             }
             else
             {
