@@ -241,12 +241,12 @@ namespace ValtaBex
             {
                 try
                 {
-                    BitmapImage bitmap3 = new BitmapImage();
-                    bitmap3.BeginInit();
-                    Uri uri3 = new Uri(new Uri("file://"),liveryToWork);
-                    bitmap3.UriSource = uri3;
-                    bitmap3.EndInit();
-                    img_driver_livery.Source = bitmap3;
+                    BitmapImage liveryImageSource = new BitmapImage();
+                    liveryImageSource.BeginInit();
+                    Uri liveryUri = new Uri(new Uri("file://"),liveryToWork);
+                    liveryImageSource.UriSource = liveryUri;
+                    liveryImageSource.EndInit();
+                    img_driver_livery.Source = liveryImageSource;
                     img_driver_livery.Visibility = Visibility.Visible;
                 }catch(Exception )
                 {
@@ -679,17 +679,17 @@ namespace ValtaBex
                             string[] drivers = entity.Split(split, StringSplitOptions.None);
                             if (drivers.Length > 0)
                             {
-                                string tmp_pst = drivers[0].Split('{')[0].Trim();
+                                string blockTime = drivers[0].Split('{')[0].Trim();
                                 long time = 0;
                                 // The first block's timestamp is the reference, so sample times
                                 // are in ms since recording start and the first sample is at 0.
                                 if (timeReference == "-1")
                                 {
-                                    timeReference = tmp_pst;
+                                    timeReference = blockTime;
                                 }
                                 else
                                 {
-                                    time = Convert.ToInt64(tmp_pst) - Convert.ToInt64(timeReference);
+                                    time = Convert.ToInt64(blockTime) - Convert.ToInt64(timeReference);
                                 }
                                 for (int i = 1; i < drivers.Length; i++)
                                 {
@@ -720,7 +720,7 @@ namespace ValtaBex
 
                                                         string distconv = data[6].Replace("LapDistance: ", "").Trim();
 
-                                                        string ptsTime = data[2].Replace("Place: ", "").Trim();
+                                                        string placeconv = data[2].Replace("Place: ", "").Trim();
 
                                                         string livery_id = data[7].Replace("Livery: ", "").Trim();
 
@@ -728,11 +728,11 @@ namespace ValtaBex
                                                         raceroom_speed newSpeed = new raceroom_speed(time, Convert.ToDouble(speedconv, speedFormatter));
                                                         // Place is a plain integer, so the "." formatter
                                                         // parses it.
-                                                        raceroom_place newPt = new raceroom_place(time, Convert.ToDouble(ptsTime, speedFormatter));
+                                                        raceroom_place newPlace = new raceroom_place(time, Convert.ToDouble(placeconv, speedFormatter));
                                                         raceroom_distance newDist = new raceroom_distance(time, Convert.ToDouble(distconv, posFormatter));
                                                         driver.positions.Add(newPos);
                                                         driver.speed.Add(newSpeed);
-                                                        driver.place.Add(newPt);
+                                                        driver.place.Add(newPlace);
                                                         driver.distance.Add(newDist);
                                                     }
                                                     catch (Exception ex)
@@ -765,7 +765,7 @@ namespace ValtaBex
 
                                                     string distconv = data[6].Replace("LapDistance: ", "").Trim();
 
-                                                    string ptsTime = data[2].Replace("Place: ", "").Trim();
+                                                    string placeconv = data[2].Replace("Place: ", "").Trim();
 
                                                     string livery_id = data[7].Replace("Livery: ", "").Trim();
 
@@ -773,11 +773,11 @@ namespace ValtaBex
                                                     // the block time.
                                                     raceroom_position newPos = new raceroom_position(0, Convert.ToDouble(posConvX, posFormatter), Convert.ToDouble(posConvY, posFormatter), Convert.ToDouble(posConvZ, posFormatter));
                                                     raceroom_speed newSpeed = new raceroom_speed(0, Convert.ToDouble(speedconv, speedFormatter));
-                                                    raceroom_place newPt = new raceroom_place(0, Convert.ToDouble(ptsTime, speedFormatter));
+                                                    raceroom_place newPlace = new raceroom_place(0, Convert.ToDouble(placeconv, speedFormatter));
                                                     raceroom_distance newDist = new raceroom_distance(0, Convert.ToDouble(distconv, posFormatter));
                                                     newDriver.positions.Add(newPos);
                                                     newDriver.speed.Add(newSpeed);
-                                                    newDriver.place.Add(newPt);
+                                                    newDriver.place.Add(newPlace);
                                                     newDriver.distance.Add(newDist);
                                                     newDriver.Livery = Convert.ToInt32(livery_id);
                                                 }
@@ -958,7 +958,7 @@ namespace ValtaBex
         /// marker at the maximum and every 100th point. It also redraws the driver's path on the
         /// track map.
         /// </summary>
-        private void draw_graph(raceroom_driver dummy_driver)
+        private void draw_graph(raceroom_driver driver)
         {
             // start with data plot
             cnv_drawing_area.Children.Clear();
@@ -979,7 +979,7 @@ namespace ValtaBex
                 // The first sample sets both bounds, so the zero speeds of a standing start count
                 // as the minimum.
                 bool first_value = true;
-                foreach (raceroom_speed v in dummy_driver.speed) 
+                foreach (raceroom_speed v in driver.speed) 
                 {
                     double convValue = v.Speed;
                     if (first_value)
@@ -998,7 +998,7 @@ namespace ValtaBex
                 // Range used to scale values into the plot height.
                 dist_data_value = max_data_value - min_data_value;
                 int time_counter = 0;
-                foreach (raceroom_speed v in dummy_driver.speed)
+                foreach (raceroom_speed v in driver.speed)
                 {
                     time_counter++;
                     float convValue = (float)v.Speed - min_data_value;
@@ -1033,7 +1033,7 @@ namespace ValtaBex
             }
             else if (m_datatye == current_data_type.place)
             {
-                foreach (raceroom_place v in dummy_driver.place)
+                foreach (raceroom_place v in driver.place)
                 {
                     double convValue = v.Place;
                     if (max_data_value == 0 && min_data_value == 0)
@@ -1050,7 +1050,7 @@ namespace ValtaBex
                 }
                 dist_data_value = max_data_value - min_data_value;
                 int time_counter = 0;
-                foreach (raceroom_place v in dummy_driver.place)
+                foreach (raceroom_place v in driver.place)
                 {
                     time_counter++;
                     float convValue = (float)v.Place - min_data_value;
@@ -1085,7 +1085,7 @@ namespace ValtaBex
                 if (driverInFront.Name != "NotFound")
                 {
                     int pos_counter = 0;
-                    foreach (raceroom_distance v in dummy_driver.distance) 
+                    foreach (raceroom_distance v in driver.distance) 
                     {
                         // Only indexes present in both drivers' lists are compared, so the chart
                         // stops at the shorter recording.
@@ -1093,15 +1093,15 @@ namespace ValtaBex
                         {
                             break;
                         }
-                        if (pos_counter >= dummy_driver.distance.Count)
+                        if (pos_counter >= driver.distance.Count)
                         {
                             break;
                         }
-                        float distDelta = (float)driverInFront.distance[pos_counter].Distance - (float)dummy_driver.distance[pos_counter].Distance;
-                        float dzDelta = (float)driverInFront.positions[pos_counter].PosX - (float)dummy_driver.positions[pos_counter].PosX;
-                        float dxDelta = (float)driverInFront.positions[pos_counter].PosZ - (float)dummy_driver.positions[pos_counter].PosZ;
-                        float dyDelta = (float)driverInFront.positions[pos_counter].PosY - (float)dummy_driver.positions[pos_counter].PosY;
-                        double vectorDistance = Math.Sqrt(Math.Pow(dzDelta, 2) + Math.Pow(dxDelta, 2) + Math.Pow(dyDelta, 2));
+                        float distDelta = (float)driverInFront.distance[pos_counter].Distance - (float)driver.distance[pos_counter].Distance;
+                        float dxDelta = (float)driverInFront.positions[pos_counter].PosX - (float)driver.positions[pos_counter].PosX;
+                        float dzDelta = (float)driverInFront.positions[pos_counter].PosZ - (float)driver.positions[pos_counter].PosZ;
+                        float dyDelta = (float)driverInFront.positions[pos_counter].PosY - (float)driver.positions[pos_counter].PosY;
+                        double vectorDistance = Math.Sqrt(Math.Pow(dxDelta, 2) + Math.Pow(dzDelta, 2) + Math.Pow(dyDelta, 2));
                         // Vector mode uses the straight-line 3D distance between the cars, and the
                         // first sample is skipped.
                         if (m_vector_for_distance)
@@ -1117,7 +1117,7 @@ namespace ValtaBex
                         if (distDelta < 1000 && distDelta > -100 && pos_counter > 0)
                         {
                             // dismiss crazy jumps
-                            if (dummy_driver.distance[pos_counter].Distance != dummy_driver.distance[pos_counter - 1].Distance)
+                            if (driver.distance[pos_counter].Distance != driver.distance[pos_counter - 1].Distance)
                             {
                                 distance_values.Add(new KeyValuePair<float, float>(v.Time, distDelta));
                             }
@@ -1198,7 +1198,7 @@ namespace ValtaBex
             bool found = false;
             if (m_datatye == current_data_type.speed)
             {
-                foreach (raceroom_speed v in dummy_driver.speed)
+                foreach (raceroom_speed v in driver.speed)
                 {
                     // Only the first sample equal to the maximum gets the red max marker.
                     if ((float)v.Speed == max_data_value && !found)
@@ -1261,7 +1261,7 @@ namespace ValtaBex
                 }
             } else if (m_datatye == current_data_type.place)
             {
-                foreach (raceroom_place v in dummy_driver.place)
+                foreach (raceroom_place v in driver.place)
                 {
                     if ((float)v.Place == max_data_value && !found)
                     {
@@ -1424,7 +1424,7 @@ namespace ValtaBex
             // vertically by its ScaleY of -1.
             double offset_track_x = 0;
             double offset_track_y = 0;
-            foreach (raceroom_position v in dummy_driver.positions)
+            foreach (raceroom_position v in driver.positions)
             {
                 if (v.PosX < offset_track_x)
                 {
@@ -1437,7 +1437,7 @@ namespace ValtaBex
             }
             offset_track_x *= -1;
             offset_track_y *= -1;
-            foreach (raceroom_position v in dummy_driver.positions)
+            foreach (raceroom_position v in driver.positions)
             {
                 Ellipse circ = new Ellipse();
                 circ.Width = m_config_line_thickness;
@@ -1458,15 +1458,15 @@ namespace ValtaBex
         private raceroom_driver GetdriverInFront()
         {
             // return dummy if no driver was found
-            int current_pts = -1;
+            int current_place = -1;
             if (m_current_driver.place.Count > 0)
             {
-                current_pts = Convert.ToInt32(m_current_driver.place[0].Place);
+                current_place = Convert.ToInt32(m_current_driver.place[0].Place);
             }
             raceroom_driver dummy_driver = new raceroom_driver();
             dummy_driver.Name = "NotFound";
             bool found = false;
-            if (current_pts > 1)
+            if (current_place > 1)
             {
                 SortedList<double, string> sortedByDist = new SortedList<double, string>(new DecendingComparer<double>());
                 SortedList<double, string> sortedByDistNew = new SortedList<double, string>(new DecendingComparer<double>());
@@ -1893,7 +1893,7 @@ namespace ValtaBex
             Point curMousPos = e.GetPosition(cnv_drawing_area);
             Color white = (Color)ColorConverter.ConvertFromString("#33FFFFFF");
             Color white2 = (Color)ColorConverter.ConvertFromString("#FFFFFF");
-            Color color_oblack = (Color)ColorConverter.ConvertFromString("#6f5ef7");
+            Color color_purple = (Color)ColorConverter.ConvertFromString("#6f5ef7");
             Color color_red = (Color)ColorConverter.ConvertFromString("#d92845");
             // Positions marker
             m_positon_marker_rect.Width = 1;
@@ -1941,10 +1941,10 @@ namespace ValtaBex
                 {
                     if (m_current_driver.positions.Count > pos && driverInFront.positions.Count > pos)
                     {
-                        float dzDelta = (float)driverInFront.positions[pos].PosX - (float)m_current_driver.positions[pos].PosX;
-                        float dxDelta = (float)driverInFront.positions[pos].PosZ - (float)m_current_driver.positions[pos].PosZ;
+                        float dxDelta = (float)driverInFront.positions[pos].PosX - (float)m_current_driver.positions[pos].PosX;
+                        float dzDelta = (float)driverInFront.positions[pos].PosZ - (float)m_current_driver.positions[pos].PosZ;
                         float dyDelta = (float)driverInFront.positions[pos].PosY - (float)m_current_driver.positions[pos].PosY;
-                        double vectorDistance = Math.Sqrt(Math.Pow(dzDelta, 2) + Math.Pow(dxDelta, 2) + Math.Pow(dyDelta, 2));
+                        double vectorDistance = Math.Sqrt(Math.Pow(dxDelta, 2) + Math.Pow(dzDelta, 2) + Math.Pow(dyDelta, 2));
                         l_value.Content = vectorDistance.ToString("0.00");
                         l_value.FontFamily = new FontFamily("Rajdhani");
                         l_value.FontSize = 16;
@@ -2034,7 +2034,7 @@ namespace ValtaBex
                             circ.Width = 4;
                             circ.Height = 4;
 
-                            circ.Fill = new SolidColorBrush(color_oblack);
+                            circ.Fill = new SolidColorBrush(color_purple);
                         }
 
                         cnv_track.Children.Add(circ);

@@ -15,15 +15,15 @@ namespace ValtaBex.Controls
         public string File;
         public int ID;
         /// <summary>
-        /// id tells entries apart when one becomes active. f is the bare file name without folder,
+        /// id tells entries apart when one becomes active. file is the bare file name without folder,
         /// which the owner later combines with the recordings folder.
         /// </summary>
-        public File_control(string tracknmae,string datetime, int id, string f)
+        public File_control(string trackname,string datetime, int id, string file)
         {
-            File = f;
+            File = file;
             ID = id;
             InitializeComponent();
-            lblTrack.Content = tracknmae.ToUpper();
+            lblTrack.Content = trackname.ToUpper();
             lblDatetime.Content = datetime;
         }
         public event ClickDelegate ClickEvent;
