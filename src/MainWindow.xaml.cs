@@ -97,10 +97,10 @@ namespace ValtaBex
             m_files = new List<string>();
             m_drivers_on_track = new List<KeyValuePair<string, Ellipse>>();
             // Slider defaults match the field defaults: thickness 1 and speed threshold 120.
-            slider_value.Value = 120;
-            slider_thickness.Value = 1;
-            lbl_slider_thickness.Content = 1;
-            lbl_slider_value.Content = 120;
+            slider_value.Value = m_config_max_value_speed;
+            slider_thickness.Value = m_config_line_thickness;
+            lbl_slider_thickness.Content = m_config_line_thickness;
+            lbl_slider_value.Content = m_config_max_value_speed;
             m_coreService = new CoreService();
             m_coreService.PollingRate(m_pollingRate);
             m_coreService.DataSyncEvent += DataRefreshed;            //EventHandler
